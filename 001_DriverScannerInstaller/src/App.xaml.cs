@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DriverScannerInstaller
+{
+    public partial class App : Application
+    {
+    }
+}
