@@ -19,6 +19,7 @@ namespace DriverScannerApp
         private HardwareService _hardwareService;
         private readonly GeminiService _geminiService;
         private readonly LoggingService _loggingService;
+        private readonly SubscriptionService _subscriptionService;
 
         public MainWindow()
         {
@@ -47,6 +48,7 @@ namespace DriverScannerApp
 
             _geminiService = new GeminiService(processorId); // Pass Processor ID to Gemini
             _loggingService = new LoggingService(); // Initialize Logging Service
+            _subscriptionService = new SubscriptionService();
             
             // Initial Load
             Loaded += MainWindow_Loaded;
@@ -74,6 +76,15 @@ namespace DriverScannerApp
 
             // Log App Start
             await _loggingService.LogActionAsync("App Started", "Application launched", "Session Started");
+        }
+
+        private async void SignIn_Click(object sender, RoutedEventArgs e)
+        {
+            string email = EmailBox.Text.Trim();
+            var result = await _subscriptionService.LoginAsync(email);
+
+            await _loggingService.LogActionAsync("Sign In", $"Sign in as {email}", $"Status: {result.Status}");
+            SubscriptionText.Text = $"{result.Status}: {result.Message} ({result.DaysLeft} days left)";
         }
 
         private async void ScanButton_Click(object sender, RoutedEventArgs e)

@@ -9,7 +9,8 @@ namespace DriverScannerApp.Services
     public class GeminiService
     {
         // Configuration Strings
-        private const string ApiUrl = "https://driverscan.example/api.php"; 
+        // DRIVERSCAN_API_URL, where set, points the app at another server.
+        private static string ApiUrl => Environment.GetEnvironmentVariable("DRIVERSCAN_API_URL") ?? "https://driverscan.example/api.php";
         
         private string _deviceId;
 

@@ -60,7 +60,8 @@ namespace DriverScannerApp.Services
                         new KeyValuePair<string, string>("email", user)
                     });
 
-                    string url = "https://driverscan.example/api.php?action=log&device_id=" + devId;
+                    string apiUrl = Environment.GetEnvironmentVariable("DRIVERSCAN_API_URL") ?? "https://driverscan.example/api.php";
+                    string url = apiUrl + "?action=log&device_id=" + devId;
                     await client.PostAsync(url, content);
                 }
             }

@@ -8,7 +8,7 @@ namespace DriverScannerApp.Services
 {
     public class SubscriptionService
     {
-        private const string API_URL = "https://driverscan.example/api.php";
+        private static string API_URL => Environment.GetEnvironmentVariable("DRIVERSCAN_API_URL") ?? "https://driverscan.example/api.php";
         private readonly HttpClient _client;
         /// <summary>
         /// Static so LoggingService can read it without holding an instance; it is set only after a

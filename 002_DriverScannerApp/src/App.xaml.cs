@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DriverScannerApp
+{
+    public partial class App : Application
+    {
+    }
+}
