@@ -4,7 +4,7 @@
 // - log: keeps and prints each entry.
 // - login: answers unpaid for every e-mail, unless the code that started the server in-process
 //   (a test) marked that e-mail as paid.
-// Start: dotnet run --project stubs/DriverScanApi -- http://127.0.0.1:5080/ stubs/DriverScanApi/catalogue.json
+// Start: dotnet run --project stubs/DriverScanApi -- http://localhost:5080/ stubs/DriverScanApi/catalogue.json
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -17,7 +17,7 @@ using System.Web;
 
 if (args.Length < 2)
 {
-    Console.WriteLine("Usage: DriverScanApi <prefix, e.g. http://127.0.0.1:5080/> <catalogue.json>");
+    Console.WriteLine("Usage: DriverScanApi <prefix, e.g. http://localhost:5080/> <catalogue.json>");
     return 1;
 }
 var catalogue = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(args[1]))!;

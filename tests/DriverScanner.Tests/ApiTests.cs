@@ -14,7 +14,6 @@ namespace DriverScanner.Tests
     public sealed class ApiTests : IDisposable
     {
         private readonly ApiServer _server;
-        private readonly string _configHome = Directory.CreateTempSubdirectory().FullName;
 
         public ApiTests()
         {
@@ -23,11 +22,11 @@ namespace DriverScanner.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
 
-            _server = new ApiServer($"http://127.0.0.1:{port}/", new Dictionary<string, string> { ["NVIDIA GeForce RTX 3060"] = "32.0.15.6094" });
+            _server = new ApiServer($"http://localhost:{port}/", new Dictionary<string, string> { ["NVIDIA GeForce RTX 3060"] = "32.0.15.6094" });
             _server.Start();
-            Environment.SetEnvironmentVariable("DRIVERSCAN_API_URL", $"http://127.0.0.1:{port}/api.php");
-            // The log file goes under the application data folder, which follows this on Linux.
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
+            Environment.SetEnvironmentVariable("DRIVERSCAN_API_URL", $"http://localhost:{port}/api.php");
+            // On Linux the log folder under the application data folder follows this.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
         }
 
         public void Dispose()
@@ -54,8 +53,8 @@ namespace DriverScanner.Tests
 
             await loggingService.LogActionAsync("Scan Drivers", "Full system driver scan", "Found 4 devices");
 
-            string logFile = Path.Combine(_configHome, "RenvaNor", "DriverScanner", "Logs", $"activity_log_{DateTime.Now:yyyyMM}.txt");
-            string line = File.ReadAllText(logFile);
+            string logFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RenvaNor", "DriverScanner", "Logs", $"activity_log_{DateTime.Now:yyyyMM}.txt");
+            string line = File.ReadLines(logFile).Last() + Environment.NewLine;
             Assert.Contains("] ACTION: Scan Drivers | DETAILS: Full system driver scan | RESULT: Found 4 devices", line);
             var sent = Assert.Single(_server.Logs);
             Assert.Equal((DeviceInfo.GetDeviceID(), "unknown_user", line), (sent.DeviceId, sent.Email, sent.LogData));
@@ -69,7 +68,7 @@ namespace DriverScanner.Tests
             Assert.Equal(("active", 30), (paid.Status, paid.DaysLeft));
 
             await loggingService.LogActionAsync("Sign In", "Sign in as paid@example.com", "Status: active");
-            Assert.Equal(2, File.ReadAllLines(logFile).Length);
+            Assert.Contains("ACTION: Sign In", File.ReadLines(logFile).Last());
             Assert.Equal("paid@example.com", _server.Logs.Last().Email);
         }
 

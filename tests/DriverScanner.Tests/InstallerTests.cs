@@ -32,6 +32,9 @@ namespace DriverScanner.Tests
         [Fact]
         public void Uninstaller_RemovesInstallFolderAndDesktopShortcut()
         {
+            // On Windows the user's folders do not follow HOME: the run would remove a real install.
+            if (OperatingSystem.IsWindows()) return;
+
             // A home holding what the installer leaves: the per-user install folder and a shortcut.
             string home = Directory.CreateTempSubdirectory().FullName;
             string installDir = Path.Combine(home, ".local", "share", "RenvaNor", "DriverScanner");
