@@ -16,7 +16,7 @@ namespace DriverScannerApp
     {
         private readonly DriverService _driverService;
         private readonly SystemUtility _systemUtility;
-        private HardwareService _hardwareService;
+        private HardwareService? _hardwareService;
         private readonly GeminiService _geminiService;
         private readonly LoggingService _loggingService;
         private readonly SubscriptionService _subscriptionService;
@@ -27,13 +27,13 @@ namespace DriverScannerApp
             _driverService = new DriverService();
             _systemUtility = new SystemUtility();
             
-            // If the first construction throws, a second attempt is made after the message; a
-            // second failure is not caught and propagates out of the window constructor.
+            // If construction throws, the message is shown and the service stays null, so the
+            // processor id stays "UnknownID" and the hardware list stays empty.
             try {
                 _hardwareService = new HardwareService();
             } catch (Exception ex) {
                  MessageBox.Show("Failed to init hardware service: " + ex.Message);
-                 _hardwareService = new HardwareService();
+                 _hardwareService = null;
             }
             
             // Used when the processor id cannot be read, so the Gemini service always receives a
@@ -71,7 +71,7 @@ namespace DriverScannerApp
         {
             // Hardware queries run on a worker thread so the window stays responsive while
             // loading; the result is bound back on the UI thread after the await.
-            Dictionary<string, string> hardwareInfo = await Task.Run(() => _hardwareService.GetHardwareInfo());
+            Dictionary<string, string>? hardwareInfo = await Task.Run(() => _hardwareService?.GetHardwareInfo());
             HardwareList.ItemsSource = hardwareInfo;
 
             // Log App Start
@@ -273,12 +273,13 @@ namespace DriverScannerApp
                 {
                     var sb = new StringBuilder();
                     sb.AppendLine("Device Name,Manufacturer,Version,Date,Status,Details");
+                    string Csv(string? v) => (v ?? "").Replace("\"", "\"\"");
                     
                     foreach (var d in drivers)
                     {
                         // Each field is wrapped in double quotes so commas inside names stay in
-                        // one column; quotes inside the values themselves are written as they are.
-                        sb.AppendLine($"\"{d.DeviceName}\",\"{d.Manufacturer}\",\"{d.DriverVersion}\",\"{d.InstallDate}\",\"{d.Status}\",\"{d.ErrorDescription}\"");
+                        // one column; quotes inside the values are doubled, as CSV escapes them.
+                        sb.AppendLine($"\"{Csv(d.DeviceName)}\",\"{Csv(d.Manufacturer)}\",\"{Csv(d.DriverVersion)}\",\"{Csv(d.InstallDate)}\",\"{Csv(d.Status)}\",\"{Csv(d.ErrorDescription)}\"");
                     }
                     
                     // The timestamp to the second in the name keeps repeated exports from

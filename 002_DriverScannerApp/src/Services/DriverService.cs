@@ -21,10 +21,13 @@ namespace DriverScannerApp.Services
                 // Query against Win32_PnPEntity via ManagementObjectSearcher
                 using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity"))
                 {
-                    var entities = searcher.Get().Cast<ManagementObject>().ToList();
+                    using var entityResults = searcher.Get();
+                    var entities = entityResults.Cast<ManagementObject>().ToList();
                     // Loaded once into memory so each entity can be matched without a new WMI
                     // query per device.
-                    var signedDrivers = new ManagementObjectSearcher("SELECT * FROM Win32_PnPSignedDriver").Get().Cast<ManagementObject>().ToList();
+                    using var signedSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPSignedDriver");
+                    using var signedResults = signedSearcher.Get();
+                    var signedDrivers = signedResults.Cast<ManagementObject>().ToList();
 
                     foreach (var entity in entities)
                     {

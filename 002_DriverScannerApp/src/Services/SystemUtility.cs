@@ -22,7 +22,7 @@ namespace DriverScannerApp.Services
                         UseShellExecute = true,
                         CreateNoWindow = true
                     };
-                    Process p = Process.Start(psi);
+                    using Process p = Process.Start(psi);
                     p.WaitForExit();
                     // Exit code 0 counts as success; any other code yields the Failed message.
                     return p.ExitCode == 0 ? "Success" : "Failed. Ensure System Restore is enabled.";
@@ -35,7 +35,7 @@ namespace DriverScannerApp.Services
             return await Task.Run(() => {
                 try {
                     if (!Directory.Exists(destinationPath)) Directory.CreateDirectory(destinationPath);
-                    Process process = new Process {
+                    using Process process = new Process {
                         StartInfo = new ProcessStartInfo {
                             FileName = "dism", Arguments = $"/online /export-driver /destination:\"{destinationPath.Replace("\"", "")}\"",
                             Verb = "runas", UseShellExecute = true, CreateNoWindow = false
@@ -54,7 +54,7 @@ namespace DriverScannerApp.Services
         {
             return await Task.Run(() => {
                 try {
-                    Process process = new Process {
+                    using Process process = new Process {
                         StartInfo = new ProcessStartInfo {
                             FileName = "pnputil", Arguments = $"/add-driver \"{infPath?.Replace("\"", "")}\" /install",
                             Verb = "runas", UseShellExecute = true, CreateNoWindow = false
