@@ -22,8 +22,8 @@ namespace DriverScannerInstaller
             InstallButton.IsEnabled = false;
             InstallButton.Content = "INSTALLING...";
 
-            string roamingAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string installDir = Path.Combine(roamingAppData, "RenvaNor", "DriverScanner");
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string installDir = Path.Combine(localAppData, "RenvaNor", "DriverScanner");
             string exePath = Path.Combine(installDir, "DriverScannerApp.exe");
             string uninstallerPath = Path.Combine(installDir, "Uninstaller.exe");
 

@@ -13,10 +13,10 @@ namespace DriverScannerApp.Services
 
         public LoggingService()
         {
-            string commonPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string roamingAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             // Logs go under the roaming AppData folder; one file per month, named by the yyyyMM
             // suffix.
-            string logDir = Path.Combine(commonPath, "RenvaNor", "DriverScanner", "Logs");
+            string logDir = Path.Combine(roamingAppData, "RenvaNor", "DriverScanner", "Logs");
             if (!Directory.Exists(logDir)) Directory.CreateDirectory(logDir);
             
             string dateSuffix = DateTime.Now.ToString("yyyyMM");
