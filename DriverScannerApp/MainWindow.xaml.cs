@@ -201,7 +201,7 @@ namespace DriverScannerApp
              AnimateBar(FillStorage, storage, duration, easing);
              
              // Wait for animation to complete before showing ticks
-             await Task.Delay(1500);
+             await Task.Delay(duration);
              AnimateTickMark(TickGraphics);
              await Task.Delay(100); // Slight stagger
              AnimateTickMark(TickAudio);
@@ -266,8 +266,7 @@ namespace DriverScannerApp
 
         private async void ExportButton_Click(object sender, RoutedEventArgs e)
         {
-            var items = DriversGrid.ItemsSource;
-            if (items is List<Models.DriverInfo> drivers && drivers.Count > 0)
+            if (DriversGrid.ItemsSource is List<Models.DriverInfo> drivers && drivers.Count > 0)
             {
                 try
                 {
